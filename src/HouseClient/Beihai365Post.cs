@@ -48,7 +48,7 @@ namespace HouseClient
 
                 var url = GetContextUrl(loginUrl, curPage.Form.GetAttributeString("action", string.Empty));
 
-                PostHelper.PostForm(url, curPage, out content);
+                PostHelper.PostForm(url, curPage, ref content);
 
                 if (!string.IsNullOrEmpty(content))
                 {
@@ -62,7 +62,7 @@ namespace HouseClient
                         content.Contains("content='0;url=http://www.beihai365.com/index.php") ||
                         PostHelper.Url.EndsWith("/index.php"))
                     {
-                        CrawlHelper.TrySubString(content, "url=", "'>", out jumpUrl);
+                        CrawlHelper.TrySubString(content, "url=", "'>", ref jumpUrl);
                         PostHelper.DownloadString(jumpUrl);
 
 
@@ -71,7 +71,7 @@ namespace HouseClient
                     else
                     {
                         string jumpContent = string.Empty;
-                        CrawlHelper.TrySubString(content, "url=", "'>", out jumpContent);
+                        CrawlHelper.TrySubString(content, "url=", "'>", ref jumpContent);
                         string errorUrl = PostHelper.DownloadString(jumpContent);
 
                         var errorText = string.Empty;
@@ -89,7 +89,7 @@ namespace HouseClient
                         if (string.IsNullOrEmpty(errorText))
                         {
                             CrawlHelper.TrySubString(content, "<span class=\"zh_pr5\">",
-                                                    "</span>", out errorText);
+                                                    "</span>", ref errorText);
                             if (string.IsNullOrEmpty(errorText))
                             {
                                 errorText = HouseHelper.Instance.GetUrlParamByName(PostHelper.Url, "error_show");
@@ -193,7 +193,7 @@ namespace HouseClient
                     // The _hexie value is assigned by page script rather than written into the
                     // form HTML, so it is copied out of the script text. Without it the post would
                     // lack a value the browser would send.
-                    CrawlHelper.TrySubString(content, "document.FORM._hexie.value='", "'", out _hexie);
+                    CrawlHelper.TrySubString(content, "document.FORM._hexie.value='", "'", ref _hexie);
                     curPage.SetValue("_hexie", _hexie);
 
                     FillForm();
@@ -204,7 +204,7 @@ namespace HouseClient
                 {
                     LogManager.Error(string.Concat(Tag, "PostHouseData:", content));
                     string alertString = null;
-                    CrawlHelper.TrySubString(content, "alert(\"", "\"", out alertString);
+                    CrawlHelper.TrySubString(content, "alert(\"", "\"", ref alertString);
 
                     if (string.IsNullOrEmpty(alertString))
                     {
@@ -445,7 +445,7 @@ namespace HouseClient
             // caller path, each post takes at least 150 s.
             Thread.Sleep(60 * 1500);
 
-            PostHelper.UploadImages(url, CurUrl, curPage, null, out content);
+            PostHelper.UploadImages(url, CurUrl, curPage, null, ref content);
 
 
             if (!string.IsNullOrEmpty(content))
@@ -455,12 +455,12 @@ namespace HouseClient
                 if (content.Contains("content='0;url=read.php"))
                 {
                     string jumpUrl = null;
-                    CrawlHelper.TrySubString(content, ";url=", "'", out jumpUrl);
+                    CrawlHelper.TrySubString(content, ";url=", "'", ref jumpUrl);
                     string detailUrl = GetContextUrl(CurUrl, jumpUrl);
                     string htmContent = PostHelper.DownloadString(detailUrl);
 
                     string tid = string.Empty;
-                    CrawlHelper.TrySubString(content, "tid=", "'", out tid);
+                    CrawlHelper.TrySubString(content, "tid=", "'", ref tid);
 
                     ItemPostStop(HousePostStatus.Create(true, detailUrl, tid));
 
@@ -469,7 +469,7 @@ namespace HouseClient
 
 
                 string alertString = null;
-                CrawlHelper.TrySubString(content, "alert(\"", "\"", out alertString);
+                CrawlHelper.TrySubString(content, "alert(\"", "\"", ref alertString);
 
                 // Failure text priority: a span whose class is exactly "f14" overrides the alert
                 // text, and the alert text overrides FormError.

@@ -80,7 +80,7 @@ namespace HouseClient
             string actinUrl = curPage.Form.GetAttributeString("action", string.Empty);
             actinUrl = GetContextUrl(loginUrl, actinUrl);
             string resp = null;
-            PostHelper.PostForm(loginUrl, loginUrl, curPage, null, out resp);
+            PostHelper.PostForm(loginUrl, loginUrl, curPage, null, ref resp);
 
             if (!string.IsNullOrEmpty(resp))
             {
@@ -188,7 +188,7 @@ namespace HouseClient
 
             if (string.IsNullOrEmpty(msg))
             {
-                CrawlHelper.TrySubString(body, "alert('", "'", out msg);
+                CrawlHelper.TrySubString(body, "alert('", "'", ref msg);
             }
             if (string.IsNullOrEmpty(msg) && body.Length < 50)
             {
@@ -196,7 +196,7 @@ namespace HouseClient
             }
             if (string.IsNullOrEmpty(msg))
             {
-                CrawlHelper.TrySubString(body, "<p>", "<br/>", out msg);
+                CrawlHelper.TrySubString(body, "<p>", "<br/>", ref msg);
             }
             if (string.IsNullOrEmpty(msg))
             {
@@ -503,7 +503,7 @@ namespace HouseClient
                     curPage.SetValue("pos.z", "");
                     string actinUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
                     actinUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
-                    PostHelper.UploadImages(actinUrl, this.CurUrl, curPage, null, out resp);
+                    PostHelper.UploadImages(actinUrl, this.CurUrl, curPage, null, ref resp);
                     // Only this text in the reply counts as success. Any other reply is reported
                     // through GetErrorMsg, and the next item is posted.
                     if (resp.Contains("发布成功"))

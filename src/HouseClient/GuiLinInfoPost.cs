@@ -262,7 +262,7 @@ namespace HouseClient
         {
             string catId = null;
             CurUrl = sellUrl;
-            if (CurrentHouseData.SubType < HouseSubType.Building)
+            if (CurrentHouseData.SubType < HouseDataSubType.Building)
             {
                 if (CurrentHouseData.DataType == HouseDataType.SellData)
                 {
@@ -280,7 +280,7 @@ namespace HouseClient
                     }
                 }
             }
-            else if (CurrentHouseData.SubType > HouseSubType.Shop)
+            else if (CurrentHouseData.SubType > HouseDataSubType.Shop)
             {
                 CurUrl = otherUrl;
             }
@@ -308,7 +308,7 @@ namespace HouseClient
             Thread.Sleep(10 * 1000);
 
             CurUrl = sellUrl;
-            if (CurrentHouseData.SubType < HouseSubType.Building)
+            if (CurrentHouseData.SubType < HouseDataSubType.Building)
             {
                 if (CurrentHouseData.DataType == HouseDataType.SellData)
                 {
@@ -326,7 +326,7 @@ namespace HouseClient
                     }
                 }
             }
-            else if (CurrentHouseData.SubType > HouseSubType.Shop)
+            else if (CurrentHouseData.SubType > HouseDataSubType.Shop)
             {
                 CurUrl = otherUrl;
             }
@@ -353,7 +353,7 @@ namespace HouseClient
                     curPage = HousePostWebPage.Create(form);
 
                     // Only types below Building need a community.
-                    if (CurrentHouseData.SubType < HouseSubType.Building)
+                    if (CurrentHouseData.SubType < HouseDataSubType.Building)
                     {
                         bool Succ = GetAreaInfo();
                         if (!Succ)

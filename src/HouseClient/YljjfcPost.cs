@@ -52,13 +52,13 @@ namespace HouseClient
                 curPage.SetValue("x", "20");
                 curPage.SetValue("y", "20");
                 var actionUrl = HousePostBase.GetContextUrl(this.loginUrl, curPage.Form.GetAttributeString("action", string.Empty));
-                PostHelper.PostForm(actionUrl, curPage, out resp);
+                PostHelper.PostForm(actionUrl, curPage, ref resp);
                 if (!string.IsNullOrEmpty(resp))
                 {
                     string locationUrl = null;
                     // A JavaScript location="..." redirect in the reply marks success. Its target
                     // is fetched before success is reported.
-                    if (CrawlHelper.TrySubString(resp, "location=\"", "\"", out locationUrl))
+                    if (CrawlHelper.TrySubString(resp, "location=\"", "\"", ref locationUrl))
                     {
                         locationUrl = HousePostBase.GetContextUrl(this.loginUrl, locationUrl);
                         PostHelper.DownloadString(locationUrl);
@@ -120,7 +120,7 @@ namespace HouseClient
                 {
                     LogManager.Error(Tag + "PostHouseData:" + body);
                     string errMsg = null;
-                    CrawlHelper.TrySubString(body, "alert(\"", "\"", out errMsg);
+                    CrawlHelper.TrySubString(body, "alert(\"", "\"", ref errMsg);
                     this.PostNext(
                         string.IsNullOrEmpty(errMsg) ?
                         StringResource.FormError : errMsg);
@@ -280,7 +280,7 @@ namespace HouseClient
                     // The reply holds a parentForm.<call>; statement. Its single-quoted arguments
                     // give the image URL at index 0 and the thumbnail at index 2. An image whose
                     // reply lacks at least three values is left out of the form.
-                    if (CrawlHelper.TrySubString(uploadResult, "parentForm.", ";", out js))
+                    if (CrawlHelper.TrySubString(uploadResult, "parentForm.", ";", ref js))
                     {
                         string[] jsVals = HouseHelper.Instance.ParseJsParam(js, '\'');
                         if (jsVals != null && jsVals.Length > 2)
@@ -309,7 +309,7 @@ namespace HouseClient
 
             string postUrl = CurUrl + actionUrl;
             string postResp = null;
-            PostHelper.PostForm(postUrl, curPage, out postResp);
+            PostHelper.PostForm(postUrl, curPage, ref postResp);
             if (!string.IsNullOrEmpty(postResp))
             {
                 // Any reply containing 成功 counts as success. The listing page comes from the
@@ -318,7 +318,7 @@ namespace HouseClient
                 if (postResp.Contains("成功"))
                 {
                     string infoActionUrl = null;
-                    if (!CrawlHelper.TrySubString(postResp, ".location=\"", "\"", out infoActionUrl))
+                    if (!CrawlHelper.TrySubString(postResp, ".location=\"", "\"", ref infoActionUrl))
                     {
                         infoActionUrl = CurrentHouseData.DataType == HouseDataType.ESF ?
                            "manageSale.php" : "manageRent.php";
@@ -348,7 +348,7 @@ namespace HouseClient
                 else
                 {
                     string msg = null;
-                    CrawlHelper.TrySubString(postResp, "alert(\"", "\"", out msg);
+                    CrawlHelper.TrySubString(postResp, "alert(\"", "\"", ref msg);
                     if (string.IsNullOrEmpty(msg))
                     {
                         msg = StringResource.FormError;
@@ -425,7 +425,7 @@ namespace HouseClient
               
 
                 var url = HousePostBase.GetContextUrl(base.CurUrl, "ajax.php?action=saveBorough");
-                PostHelper.PostForm(url, webPage, out result);
+                PostHelper.PostForm(url, webPage, ref result);
                 if (!string.IsNullOrEmpty(result))
                 {
                     // A two-part reply, id|extra, gives the new id. Any other reply leaves areaId

@@ -323,6 +323,8 @@ namespace HouseClient
             int roll, a;
             string roomStr, floorStr;
 
+            this.GetAreaInfo();
+
             //1，表单填充
             //首先填充站点，发布物业类型
             foreach (HtmlElement ele in this.curPage.Form.GetElementsByTagName("tr"))
