@@ -209,7 +209,7 @@ namespace Openlab.Utils.Net
                         throw;
                     }
                 }
-                using (response)
+                // The answer stays open so that its headers can be read after; its stream is closed.
                 using (var stream = response.GetResponseStream())
                 using (var buffer = new MemoryStream())
                 {
