@@ -234,7 +234,7 @@ namespace SiteStub
 
         protected static string Html(string text)
         {
-            return WebUtility.HtmlEncode(text);
+            return (text ?? string.Empty).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
 
         protected string Page(string body)
