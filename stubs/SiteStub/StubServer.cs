@@ -304,7 +304,6 @@ namespace SiteStub
             else
             {
                 this.Form = HttpUtility.ParseQueryString(site.Encoding.GetString(body), site.Encoding);
-                this.Body = site.Encoding.GetString(body);
             }
         }
 
@@ -313,8 +312,6 @@ namespace SiteStub
         public NameValueCollection Query { get; private set; }
 
         public NameValueCollection Form { get; private set; }
-
-        public string Body { get; private set; }
 
         public List<UploadedFile> Files { get; private set; }
 
@@ -338,12 +335,6 @@ namespace SiteStub
             this.context.Response.Close(data, false);
         }
 
-        public void Redirect(string url)
-        {
-            this.context.Response.Redirect(url);
-            this.context.Response.Close();
-        }
-
         public void NotFound()
         {
             this.context.Response.StatusCode = 404;
@@ -353,7 +344,8 @@ namespace SiteStub
         private void ReadMultipart(byte[] body, string boundary)
         {
             var encoding = this.site.Encoding;
-            string text = Encoding.GetEncoding("iso-8859-1").GetString(body);
+            var bytes = Encoding.GetEncoding("iso-8859-1");
+            string text = bytes.GetString(body);
             foreach (var part in text.Split(new[] { boundary }, StringSplitOptions.None).Skip(1))
             {
                 int split = part.IndexOf("\r\n\r\n");
@@ -361,8 +353,8 @@ namespace SiteStub
                 {
                     continue;
                 }
-                string head = encoding.GetString(Encoding.GetEncoding("iso-8859-1").GetBytes(part.Substring(0, split)));
-                var content = Encoding.GetEncoding("iso-8859-1").GetBytes(part.Substring(split + 4, part.Length - split - 6));
+                string head = encoding.GetString(bytes.GetBytes(part.Substring(0, split)));
+                var content = bytes.GetBytes(part.Substring(split + 4, part.Length - split - 6));
                 string name = Attribute(head, "name");
                 string fileName = Attribute(head, "filename");
                 if (fileName == null)
