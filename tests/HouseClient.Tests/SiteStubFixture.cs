@@ -40,7 +40,13 @@ namespace HouseClient.Tests
         public static HouseImage Image(string name, string title)
         {
             string path = Path.Combine(Folder, name);
-            File.WriteAllBytes(path, new byte[] { 0xFF, 0xD8, (byte)name.Length, 0xFF, 0xD9 });
+            lock (Folder)
+            {
+                if (!File.Exists(path))
+                {
+                    File.WriteAllBytes(path, new byte[] { 0xFF, 0xD8, (byte)name.Length, 0xFF, 0xD9 });
+                }
+            }
             return new HouseImage { LocalImage = path, Title = title };
         }
 
