@@ -232,10 +232,12 @@ namespace HouseClient
         protected override bool RemoteDeleteHouseData()
         {
             string currentType = GetCurrentType;
-            // The response is not examined, so this always returns true.
-            PostHelper.DownloadString("http://www.beihai365.com/postdel.php?action=modify&fid=type&tid=" + CurDataRefId + "&pid=tpc&article=0&step=1&verify=711d3cf8");
+            // The verify token is the session's own, taken from the listing's page script.
+            string verify = null;
+            CrawlHelper.TrySubString(PostHelper.DownloadString("http://www.beihai365.com/read.php?tid=" + CurDataRefId), "verifyhash = '", "'", ref verify);
+            var content = PostHelper.DownloadString("http://www.beihai365.com/postdel.php?action=modify&fid=" + currentType + "&tid=" + CurDataRefId + "&pid=tpc&article=0&step=1&verify=" + verify);
 
-            return true;
+            return content != null && content.Contains("删除成功");
         }
 
         protected override void DeleteHouseData()

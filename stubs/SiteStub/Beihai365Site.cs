@@ -26,7 +26,7 @@ namespace SiteStub
                     Post(c);
                     break;
                 case "/read.php":
-                    c.Write(Show(Find(c.Query["tid"])));
+                    c.Write(Show(Find(c.Query["tid"])).Replace("</body>", "<script>var verifyhash = '" + Verify(c) + "';</script></body>"));
                     break;
                 case "/postdel.php":
                     Delete(c);
@@ -90,12 +90,21 @@ namespace SiteStub
 
         private void Delete(StubContext c)
         {
-            var listing = c.Session.LoggedIn ? Find(c.Query["tid"]) : null;
-            if (listing != null)
+            var listing = Find(c.Query["tid"]);
+            bool removed = c.Session.LoggedIn && listing != null && listing.Kind == c.Query["fid"] && c.Query["verify"] == Verify(c);
+            if (removed)
             {
                 listing.Removed = true;
             }
-            c.Write(Page(listing != null ? "删除成功" : "<span class=\"f14\">帖子不存在或没有权限</span>"));
+            c.Write(Page(removed ? "删除成功" : "<span class=\"f14\">帖子不存在或没有权限</span>"));
+        }
+
+        /// <summary>
+        /// The session's token that a take-down must carry; a listing's page shows it in a script.
+        /// </summary>
+        private static string Verify(StubContext c)
+        {
+            return c.Session.Id.Substring(0, 8);
         }
     }
 }

@@ -63,6 +63,8 @@ namespace HouseClient.Tests
             this.Run.Site.Delete(sale, this.Run.Results[0].Id, (data, result) => status = result);
             Assert.True(status.Success);
             Assert.DoesNotContain(this.Site.Live, l => l.Id.ToString() == this.Run.Results[0].Id);
+            this.Run.Site.Delete(sale, this.Run.Results[0].Id, (data, result) => status = result);
+            Assert.False(status.Success);
         }
     }
 }
