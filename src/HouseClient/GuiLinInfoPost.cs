@@ -66,14 +66,14 @@ namespace HouseClient
                     // stored again after it because that reply can set more.
                     GetCookie();
                     body = PostHelper.DownloadString("http://2shou.guilinlife.com/index.php?m=member&c=index&a=loginsp", loginUrl);
-                    if (body.Contains("登录成功"))
+                    if (body != null && body.Contains("登录成功"))
                     {
                         GetCookie();
                         LoginCallback(true, string.Empty);
                     }
                     else
                     {
-                        string errorMsg = GetErrorMessage(body, "LoginProc");
+                        string errorMsg = body == null ? "请确认网络连接是否正确，并且检查服务是否打开" : GetErrorMessage(body, "LoginProc");
                         LoginCallback(false, errorMsg);
                     }
                 }
@@ -222,7 +222,7 @@ namespace HouseClient
                     + "&info[address]=" + HttpUtility.UrlEncode(CurrentHouseData.Address, PostHelper.HtmEncoding)
                     + "&addsubmit=提交";
                 body = PostHelper.DownloadString(addUrl, CurUrl);
-                if (body.Contains("添加成功"))
+                if (body != null && body.Contains("添加成功"))
                 {
                     found = true;
                     string newAreaId = null;
@@ -255,8 +255,8 @@ namespace HouseClient
         /// <summary>
         /// Chooses the category the same way PostHouseData does, and both must stay in step. Below
         /// Building: sale, shared rent or rent. Above Shop: other. Building through Shop: office.
-        /// The catid of that page and CurDataRefId form the take-down request. The reply is not
-        /// checked, and the method always returns true.
+        /// The catid of that page and CurDataRefId form the take-down request. Only a reply with
+        /// 操作成功 counts as taken down.
         /// </summary>
         protected override bool RemoteDeleteHouseData()
         {
@@ -290,16 +290,21 @@ namespace HouseClient
             }
             catId = HouseHelper.Instance.GetUrlParamByName(CurUrl, "catid");
             string url = "http://2shou.guilinlife.com/index.php?m=member&c=content&a=openc&catid=" + catId + "&id=" + CurDataRefId + "&s=10";
-            PostHelper.DownloadString(url, CurUrl);
+            string body = PostHelper.DownloadString(url, CurUrl);
 
-            return true;
+            return body != null && body.Contains("操作成功");
         }
 
         protected override void DeleteHouseData()
         {
-            RemoteDeleteHouseData();
-            // Success is reported whether or not the remote take-down worked.
-            ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            if (RemoteDeleteHouseData())
+            {
+                ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
+            }
+            else
+            {
+                PostNext(StringResource.FormError);
+            }
         }
 
         protected override void PostHouseData()

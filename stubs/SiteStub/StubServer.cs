@@ -66,6 +66,12 @@ namespace SiteStub
                     context.Response.Close(Encoding.UTF8.GetBytes("unknown site"), false);
                     return;
                 }
+                if (site.Unreachable != null && site.Unreachable(context.Request))
+                {
+                    context.Response.Redirect("http://127.0.0.1:1/");
+                    context.Response.Close();
+                    return;
+                }
                 lock (site)
                 {
                     site.Handle(new StubContext(site, context));
@@ -158,6 +164,12 @@ namespace SiteStub
         }
 
         public Session LastSession { get; private set; }
+
+        /// <summary>
+        /// Picks the requests that get no answer, as when the network fails: they are sent on to a
+        /// port where nothing listens, so the client's connection fails. Null for none.
+        /// </summary>
+        public Func<HttpListenerRequest, bool> Unreachable { get; set; }
 
         public Session GetSession(string id)
         {

@@ -65,6 +65,29 @@ namespace HouseClient.Tests
             this.Run.Site.Delete(Stub.Sale("漓江花园"), results[0].Id, (data, status) => deleted = status);
             Assert.True(deleted.Success);
             Assert.DoesNotContain(this.Site.Live, l => l.Id.ToString() == results[0].Id);
+            this.Run.Site.Delete(Stub.Sale("漓江花园"), results[0].Id, (data, status) => deleted = status);
+            Assert.False(deleted.Success);
+        }
+
+        [Fact]
+        public void UnansweredRequestsAreReportedAsFailures()
+        {
+            try
+            {
+                this.Site.Unreachable = request => request.Url.Query.Contains("a=loginsp");
+                string message;
+                SiteRun<GuiLinInfoPost>.Login(Stub.Password, out message);
+                Assert.Equal("请确认网络连接是否正确，并且检查服务是否打开", message);
+
+                this.Site.Unreachable = request => request.Url.Query.Contains("a=addcommunity");
+                var results = new List<HousePostStatus>();
+                this.Run.Site.Post(new List<HouseData> { Stub.Sale("象山小区") }, (data, status) => results.Add(status));
+                Assert.Equal(StringResource.AreaError, results.Single().Message);
+            }
+            finally
+            {
+                this.Site.Unreachable = null;
+            }
         }
     }
 }
