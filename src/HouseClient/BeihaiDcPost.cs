@@ -80,7 +80,7 @@ namespace HouseClient
             string actinUrl = curPage.Form.GetAttributeString("action", string.Empty);
             actinUrl = GetContextUrl(loginUrl, actinUrl);
             string resp = null;
-            PostHelper.PostForm(loginUrl, loginUrl, curPage, null, ref resp);
+            PostHelper.PostForm(actinUrl, loginUrl, curPage, null, ref resp);
 
             if (!string.IsNullOrEmpty(resp))
             {
@@ -354,7 +354,7 @@ namespace HouseClient
                                     break;
                                 case 6: payName = "半年租金";
                                     break;
-                                case 12: payName = "半年租金";
+                                case 12: payName = "一年租金";
                                     break;
                                     case 4: break;
                                     case 5: break;
@@ -505,8 +505,8 @@ namespace HouseClient
                     actinUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
                     PostHelper.UploadImages(actinUrl, this.CurUrl, curPage, null, ref resp);
                     // Only this text in the reply counts as success. Any other reply is reported
-                    // through GetErrorMsg, and the next item is posted.
-                    if (resp.Contains("发布成功"))
+                    // through GetErrorMsg, no reply as a network failure, and the next item is posted.
+                    if (resp != null && resp.Contains("发布成功"))
                     {
                         resp = PostHelper.DownloadString(format);
                         string url = null;
@@ -529,7 +529,7 @@ namespace HouseClient
                     }
                     else
                     {
-                        string msg = GetErrorMsg(resp, "PostHouseData 2:");
+                        string msg = resp == null ? "请确认网络连接是否正确，并且检查服务是否打开" : GetErrorMsg(resp, "PostHouseData 2:");
                         PostNext(msg);
                     }
                 }

@@ -110,7 +110,7 @@ namespace SiteStub
             if (rent)
             {
                 Row(sb, "付款方式", Boxes("radio", "info[fukuan]", new[] { "月付", "季付", "半年付", "年付" }));
-                Row(sb, "租赁押金", Boxes("radio", "info[yajin]", new[] { "面议", "一月租金", "二月租金", "一季租金", "半年租金" }));
+                Row(sb, "租赁押金", Boxes("radio", "info[yajin]", new[] { "面议", "一月租金", "二月租金", "一季租金", "半年租金", "一年租金" }));
                 Row(sb, "月租金", "<input name=\"info[price]\">元/月");
             }
             else

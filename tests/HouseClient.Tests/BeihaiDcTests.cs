@@ -70,6 +70,22 @@ namespace HouseClient.Tests
         }
 
         [Fact]
+        public void UnansweredPostIsReportedAsANetworkFailure()
+        {
+            try
+            {
+                this.Site.Unreachable = request => request.HttpMethod == "POST" && request.Url.Query.Contains("action=add");
+                var results = new List<HousePostStatus>();
+                this.Run.Site.Post(new List<HouseData> { Stub.Sale("北海花园") }, (data, status) => results.Add(status));
+                Assert.Equal("请确认网络连接是否正确，并且检查服务是否打开", results.Single().Message);
+            }
+            finally
+            {
+                this.Site.Unreachable = null;
+            }
+        }
+
+        [Fact]
         public void RefusedListingReportsTheSiteMessageAndTheNextOneGoes()
         {
             Assert.Equal("小区名称不能为空", this.Run.Results[1].Message);
