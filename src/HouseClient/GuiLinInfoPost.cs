@@ -297,14 +297,7 @@ namespace HouseClient
 
         protected override void DeleteHouseData()
         {
-            if (RemoteDeleteHouseData())
-            {
-                ItemPostStop(HousePostStatus.Create(true, string.Empty, string.Empty));
-            }
-            else
-            {
-                PostNext(StringResource.FormError);
-            }
+            base.DeleteHouseData();
         }
 
         protected override void PostHouseData()
