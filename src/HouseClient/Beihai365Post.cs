@@ -72,7 +72,7 @@ namespace HouseClient
                     {
                         string jumpContent = string.Empty;
                         CrawlHelper.TrySubString(content, "url=", "'>", ref jumpContent);
-                        string errorUrl = PostHelper.DownloadString(jumpContent);
+                        PostHelper.DownloadString(jumpContent);
 
                         var errorText = string.Empty;
 
@@ -357,46 +357,46 @@ namespace HouseClient
             curPage.SetValue("p_type", p_type); 
             curPage.SetValue("p_sub_type", p_sub_type); 
 
-            var house2 = CurrentHouseData;
+            var houseData = CurrentHouseData;
             var sb = new StringBuilder();
 
-            sb.AppendLine("区域：" + house2.Wymc + " " + house2.CommName);
-            sb.AppendLine("楼型：" + house2.SubTypeName);
-            sb.AppendLine("楼盘名称：" + house2.AreaName);
+            sb.AppendLine("区域：" + houseData.Wymc + " " + houseData.CommName);
+            sb.AppendLine("楼型：" + houseData.SubTypeName);
+            sb.AppendLine("楼盘名称：" + houseData.AreaName);
 
-            sb.AppendLine("地址：" + house2.Address);
+            sb.AppendLine("地址：" + houseData.Address);
 
-            sb.AppendLine("面积：" + house2.BuildArea + "平");
-            sb.AppendLine("楼层：" + house2.HouseFloor);
-            sb.AppendLine("房型：" + house2.HouseType);
+            sb.AppendLine("面积：" + houseData.BuildArea + "平");
+            sb.AppendLine("楼层：" + houseData.HouseFloor);
+            sb.AppendLine("房型：" + houseData.HouseType);
 
             // The unit follows the listing type. A sale with Price 85 prints "报价：85万"; a rental
             // with Price 1200 prints "报价：1200元/月".
-            sb.AppendLine("报价：" + house2.Price + (house2.DataType == HouseDataType.Sell ? "万" : "元/月"));
+            sb.AppendLine("报价：" + houseData.Price + (houseData.DataType == HouseDataType.Sell ? "万" : "元/月"));
 
-            sb.AppendLine("年份：" + house2.HouseAge);
+            sb.AppendLine("年份：" + houseData.HouseAge);
 
             sb.AppendLine("联系人：" + DisplayName);
             sb.AppendLine("联系电话：" + MobileNo);
 
             // An empty HouseHave list leaves this line with no text after the colon.
-            sb.AppendLine("周边设施：" + string.Join(",", house2.RentData.HouseHave.ToArray()));
+            sb.AppendLine("周边设施：" + string.Join(",", houseData.RentData.HouseHave.ToArray()));
 
             // <br> and <p> become line breaks and </p> is dropped before the remaining tags are
             // stripped, so paragraphs survive as lines. For example, "<p>A</p><br>B" becomes
             // "\r\nA\r\nB".
-            var regex = new Regex(
+            var lineBreakRegex = new Regex(
                         @"<br>|<p>",
                             RegexOptions.IgnoreCase);
 
 
-            string remark = regex.Replace(CurrentHouseData.Content, @"" + "\r\n");
-            var regex1 = new Regex(
+            string remark = lineBreakRegex.Replace(CurrentHouseData.Content, "\r\n");
+            var paragraphEndRegex = new Regex(
                         @"</p>",
                             RegexOptions.IgnoreCase);
 
 
-            remark = regex1.Replace(remark, string.Empty);
+            remark = paragraphEndRegex.Replace(remark, string.Empty);
 
 
 
@@ -443,8 +443,8 @@ namespace HouseClient
 
             string content = null;
 
-            // Waits 60 * 1500 ms = 90 s before uploading. With the 60 s pause in PostHeaderData's
-            // caller path, each post takes at least 150 s.
+            // Waits 60 * 1500 ms = 90 s before uploading. With the 60 s pause in
+            // PostHouseData, which calls this, each post takes at least 150 s.
             Thread.Sleep(60 * 1500);
 
             PostHelper.UploadImages(url, CurUrl, curPage, null, ref content);
@@ -459,7 +459,7 @@ namespace HouseClient
                     string jumpUrl = null;
                     CrawlHelper.TrySubString(content, ";url=", "'", ref jumpUrl);
                     string detailUrl = GetContextUrl(CurUrl, jumpUrl);
-                    string htmContent = PostHelper.DownloadString(detailUrl);
+                    PostHelper.DownloadString(detailUrl);
 
                     string tid = string.Empty;
                     CrawlHelper.TrySubString(content, "tid=", "'", ref tid);
