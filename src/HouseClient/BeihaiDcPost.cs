@@ -49,7 +49,7 @@ namespace HouseClient
             var resp = PostHelper.DownloadString(loginUrl);
             if (!string.IsNullOrEmpty(resp))
             {
-                curPage = HousePostWebPage.Create(resp); ;
+                curPage = HousePostWebPage.Create(resp);
                 // Both username and uname are set, so the account reaches whichever of the two
                 // names the login form uses.
                 curPage.SetValue("username", CurrentSiteUser.UserName);
@@ -77,10 +77,10 @@ namespace HouseClient
             {
                 curPage.SetValue("checkcodestr", imgCode);
             }
-            string actinUrl = curPage.Form.GetAttributeString("action", string.Empty);
-            actinUrl = GetContextUrl(loginUrl, actinUrl);
+            string actionUrl = curPage.Form.GetAttributeString("action", string.Empty);
+            actionUrl = GetContextUrl(loginUrl, actionUrl);
             string resp = null;
-            PostHelper.PostForm(actinUrl, loginUrl, curPage, null, ref resp);
+            PostHelper.PostForm(actionUrl, loginUrl, curPage, null, ref resp);
 
             if (!string.IsNullOrEmpty(resp))
             {
@@ -154,8 +154,7 @@ namespace HouseClient
         public override Image ReGetImageCode()
         {
             string imgUrl = "http://www.beihaidc.com/checkcode.php";
-            Image img = PostHelper.GetImage(imgUrl, imgUrl);
-            return img;
+            return PostHelper.GetImage(imgUrl, imgUrl);
         }
 
         public override void ReGetImageCode(Action<Image> callback)
@@ -501,9 +500,8 @@ namespace HouseClient
                     curPage.SetValue("pos.x","");
                     curPage.SetValue("pos.y", "");
                     curPage.SetValue("pos.z", "");
-                    string actinUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
-                    actinUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
-                    PostHelper.UploadImages(actinUrl, this.CurUrl, curPage, null, ref resp);
+                    string actionUrl = GetContextUrl(this.CurUrl, curPage.Form.GetAttributeString("action", string.Empty));
+                    PostHelper.UploadImages(actionUrl, this.CurUrl, curPage, null, ref resp);
                     // Only this text in the reply counts as success. Any other reply is reported
                     // through GetErrorMsg, no reply as a network failure, and the next item is posted.
                     if (resp != null && resp.Contains("发布成功"))
@@ -535,8 +533,7 @@ namespace HouseClient
                 }
                 else
                 {
-                    string msg = null;
-                    msg = GetErrorMsg(resp, "PostHouseData：");
+                    string msg = GetErrorMsg(resp, "PostHouseData：");
                     PostNext(msg);
                 }
             }
