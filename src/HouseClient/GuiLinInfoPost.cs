@@ -106,10 +106,8 @@ namespace HouseClient
         {
             string errorMsg = null;
             HtmlDocument doc = HtmlDocument.Create(body);
-            HtmlElement ele;
-            foreach (HtmlElement c in doc.GetElementsByTagName("p"))
+            foreach (HtmlElement ele in doc.GetElementsByTagName("p"))
             {
-                ele = c;
                 if (ele.CssClass == "err")
                 {
                     errorMsg = ele.Text.Trim();
@@ -119,9 +117,8 @@ namespace HouseClient
 
             if (string.IsNullOrEmpty(errorMsg))
             {
-                foreach (HtmlElement c in doc.GetElementsByTagName("div"))
+                foreach (HtmlElement ele in doc.GetElementsByTagName("div"))
                 {
-                    ele = c;
                     if (ele.CssClass == "content guery")
                     {
                         errorMsg = ele.Text.Trim();
@@ -152,9 +149,9 @@ namespace HouseClient
         /// </summary>
         private void GetCookie()
         {
-            CookieCollection cook = PostHelper.GetCookiesFromReponseHeadEx(PostHelper.BrowseModel.Response.Headers["Set-Cookie"], PostHelper.BrowseModel.Response.ResponseUri.Host);
+            CookieCollection cookies = PostHelper.GetCookiesFromReponseHeadEx(PostHelper.BrowseModel.Response.Headers["Set-Cookie"], PostHelper.BrowseModel.Response.ResponseUri.Host);
             Cookie cookie;
-            foreach (Cookie c in cook)
+            foreach (Cookie c in cookies)
             {
                 cookie = PostHelper.FindCookie(sellUrl, c.Name);
                 if (cookie == null)
@@ -353,8 +350,7 @@ namespace HouseClient
                     // Only types below Building need a community.
                     if (CurrentHouseData.SubType < HouseDataSubType.Building)
                     {
-                        bool Succ = GetAreaInfo();
-                        if (!Succ)
+                        if (!GetAreaInfo())
                         {
                             PostNext(StringResource.AreaError);
                             return;
@@ -506,10 +502,10 @@ namespace HouseClient
                             // Only a comma-separated reply with at least three parts adds a
                             // picture, using the second part as its URL and the image title as its
                             // alt text. Other replies skip the image without an error.
-                            string[] s = strImgId.Split(',');
-                            if (s.Length > 2)
+                            string[] parts = strImgId.Split(',');
+                            if (parts.Length > 2)
                             {
-                                curPage.AddField(new TextField("pics_url[]", s[1]));
+                                curPage.AddField(new TextField("pics_url[]", parts[1]));
                                 curPage.AddField(new TextField("pics_alt[]", img.Title));
                             }
                         }
