@@ -43,7 +43,7 @@ namespace HouseClient
             var resp = PostHelper.DownloadString(loginUrl);
             if (!string.IsNullOrEmpty(resp))
             {
-                curPage = HousePostWebPage.Create(resp); ;
+                curPage = HousePostWebPage.Create(resp);
                 curPage.SetValue("username", CurrentSiteUser.UserName);
                 curPage.SetValue("passwd", CurrentSiteUser.Password);
                 // Login fields are set by name on the downloaded form, including fixed x and y
@@ -143,18 +143,18 @@ namespace HouseClient
             {
                 // Labels are matched against the whole row text with normal and no-break spaces
                 // removed, so option text inside a row counts too. The first matching branch wins.
-                string tagName = nod.Text.Replace(" ", "").Replace("\u00A0", "");
-                if (tagName.Contains("标题："))
+                string rowText = nod.Text.Replace(" ", "").Replace("\u00A0", "");
+                if (rowText.Contains("标题："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SetFieldValue(inputs[0], CrawlHelper.SubString(this.CurrentHouseData.Title,20));
                 }
-                else if (tagName.Contains("类型："))
+                else if (rowText.Contains("类型："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SelectRadioByNextText(inputs[0], this.CurrentHouseData.SubTypeName, 0);
                 }
-                else if (tagName.Contains("名称："))//小区名称
+                else if (rowText.Contains("名称："))//小区名称
                 {
                     // borough_id is sent only when the estate was found or created. borough_name
                     // is always sent.
@@ -162,14 +162,14 @@ namespace HouseClient
                         curPage.SetValue("borough_id", areaId);
                     curPage.SetValue("borough_name", this.CurrentHouseData.AreaName);
                 }
-                else if (tagName.Contains("权："))
+                else if (rowText.Contains("权："))
                 {
                     var inputs = nod.GetElementsByTagName("select");
                     // The site shows 产权 as 商品房. Other values are matched as they are.
                     curPage.SetSelectByText(inputs[0], this.CurrentHouseData.Privilege == "产权"?"商品房":
                         this.CurrentHouseData.Privilege, 3);
                 }
-                else if (tagName.Contains("层："))
+                else if (rowText.Contains("层："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     // The first input is the listing's floor and the second is the building's
@@ -177,7 +177,7 @@ namespace HouseClient
                     curPage.SetFieldValue(inputs[0], CurrentHouseData.HouseFloor.ProFloor.ToString());
                     curPage.SetFieldValue(inputs[1], CurrentHouseData.HouseFloor.FloorNum.ToString());
                 }
-                else if (tagName.Contains("户型："))
+                else if (rowText.Contains("户型："))
                 {
                     var inputs = nod.GetElementsByTagName("select");
                     var houseType = CurrentHouseData.HouseType;
@@ -189,12 +189,12 @@ namespace HouseClient
                     curPage.SetSelectByValue(inputs[2], houseType.ToiletCount.ToString(), -1);
                     curPage.SetSelectByValue(inputs[3], houseType.BalconyCount.ToString(), -1);
                 }
-                else if (tagName.Contains("价：") || tagName.Contains("金："))
+                else if (rowText.Contains("价：") || rowText.Contains("金："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SetFieldValue(inputs[0], this.CurrentHouseData.Price.ToString());
                 }
-                else if (tagName.Contains("付款方式："))
+                else if (rowText.Contains("付款方式："))
                 {
                     var inputs = nod.GetElementsByTagName("select");
                     // The option text is 付, then the converted PayNum, then 押, then the converted
@@ -203,39 +203,39 @@ namespace HouseClient
                        + "押" + CrawlHelper.CovertIntToToUpper(CurrentHouseData.RentData.Payment.DepositNum);
                     curPage.SetSelectByText(inputs[0], payMethod, -1);
                 }
-                else if (tagName.Contains("面积："))
+                else if (rowText.Contains("面积："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SetFieldValue(inputs[0], this.CurrentHouseData.BuildArea.ToString());
                 }
-                else if (tagName.Contains("龄："))
+                else if (rowText.Contains("龄："))
                 {
                     var inputs = nod.GetElementsByTagName("select");
                     curPage.SetSelectByValue(inputs[0], CurrentHouseData.HouseAge.ToString(), 1);
                 }
-                else if (tagName.Contains("情况："))
+                else if (rowText.Contains("情况："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SelectRadioByNextText(inputs[0], CurrentHouseData.ShortGanjiFitmentType, 1);
                 }
-                else if (tagName.Contains("描述："))
+                else if (rowText.Contains("描述："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SetFieldValue(inputs[0], this.CurrentHouseData.Content);
                 }
-                else if (tagName.Contains("向："))
+                else if (rowText.Contains("向："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SelectRadioByNextText(inputs[0], CurrentHouseData.ShortHouseOri, 1);
                 }
-                else if (tagName.Contains("特色："))
+                else if (rowText.Contains("特色："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     // Always ticks the same three features, whatever the listing.
-                    var shtq = new List<string>(new string[] { "房东急售", "交通便利", "家电齐全" });
-                    curPage.SelectedCheckboxByNextText(inputs[0], shtq, false);
+                    var features = new List<string>(new string[] { "房东急售", "交通便利", "家电齐全" });
+                    curPage.SelectedCheckboxByNextText(inputs[0], features, false);
                 }
-                else if (tagName.Contains("配套："))
+                else if (rowText.Contains("配套："))
                 {
                     var inputs = nod.GetElementsByTagName("input");
                     curPage.SelectedCheckboxByNextText(inputs[0], CurrentHouseData.RentData.HouseHave, false);
@@ -325,7 +325,7 @@ namespace HouseClient
                     }
                     string infoUrl = HousePostBase.GetContextUrl(this.CurUrl, infoActionUrl);
                     string infoResult = PostHelper.DownloadString(infoUrl);
-                    string url = string.Empty;
+                    string id = string.Empty;
                     if (!string.IsNullOrEmpty(infoResult))
                     {
                         string infoBody = HousePostWebPage.GetFormHtmlByIndex(infoResult, 2);
@@ -338,12 +338,12 @@ namespace HouseClient
                             if (href.EndsWith(".html"))
                             {
                                 infoUrl = HousePostBase.GetContextUrl(CurUrl, href);
-                                url = HouseIdHelper.Substring(href, '-', '.');
+                                id = HouseIdHelper.Substring(href, '-', '.');
                                 break;
                             }
                         }
                     }
-                    ItemPostStop(HousePostStatus.Create(true, infoUrl, url));
+                    ItemPostStop(HousePostStatus.Create(true, infoUrl, id));
                 }
                 else
                 {
