@@ -28,7 +28,7 @@ namespace HouseClient
         /// </summary>
         private string siteId = "1";
         private string address = null;
-        private string common = null;
+        private string communityName = null;
 
         //发房的时候是否已经选择了小区
         private string xqId = null;
@@ -138,8 +138,6 @@ namespace HouseClient
         /// </summary>
         private string GetErrorMsg(string body, string tag)
         {
-            HtmlDocument doc = HtmlDocument.Create(body);
-            string msg = SuperUploadImage.GetLastJs(doc);
             string content = null;
             LogManager.Error(Tag + tag + ":" + body);
             CrawlHelper.TrySubString(body, "altbox('", "'", ref content);
@@ -314,13 +312,13 @@ namespace HouseClient
             List<HtmlElement> eles;
             TextField field;
             string result, buildId, commId;
-            HousePostWebPage sWeb;
+            HousePostWebPage rootRequest;
             string strVal;
-            HousePostWebPage sWeb2;
+            HousePostWebPage cityRequest;
             string rootId, cityId;
             HouseType ht;
             List<string> HaveList, selList;
-            int roll, a;
+            int roll;
             string roomStr, floorStr;
 
             this.GetAreaInfo();
@@ -364,9 +362,9 @@ namespace HouseClient
                     else if (text.Contains("房源名称：") || text.Contains("小区名称："))
                     {
                         eles = ele.GetElementsByTagName("input");
-                        if (!string.IsNullOrEmpty(this.common))
+                        if (!string.IsNullOrEmpty(this.communityName))
                         {
-                            curPage.SetFieldValue(eles[0], this.common);
+                            curPage.SetFieldValue(eles[0], this.communityName);
                         }
                         else
                         {
@@ -418,7 +416,7 @@ namespace HouseClient
                         }
                         else
                         {
-                            sWeb = new HousePostWebPage();
+                            rootRequest = new HousePostWebPage();
                             strVal = null;
                             // The root id comes from the row's script call or, failing that, from
                             // the webSite field's value. It is sent as a JSON body of the form
@@ -427,11 +425,11 @@ namespace HouseClient
                             {
                                 strVal = curPage.GetFieldByName("webSite").FieldValue;
                             }
-                            sWeb.AddField(new TextField("a", "{\"strID\":" + strVal + "}", TextFieldType.Text));
+                            rootRequest.AddField(new TextField("a", "{\"strID\":" + strVal + "}", TextFieldType.Text));
                             result = null;
-                            Dictionary<string, string> _headers1 = new Dictionary<string, string>();
-                            _headers1["Content-Type"] = "application/json; charset=utf-8";
-                            PostHelper.PostForm("http://my.zp365.com/myesf/AreaList.asmx/getList", CurUrl, sWeb, _headers1, ref result);
+                            Dictionary<string, string> jsonHeaders = new Dictionary<string, string>();
+                            jsonHeaders["Content-Type"] = "application/json; charset=utf-8";
+                            PostHelper.PostForm("http://my.zp365.com/myesf/AreaList.asmx/getList", CurUrl, rootRequest, jsonHeaders, ref result);
                             if (!string.IsNullOrEmpty(result))
                             {
                                 // The service returns the list as a quoted string; the first and
@@ -441,9 +439,9 @@ namespace HouseClient
                                     result = result.Substring(1, result.Length - 2);
                                 }
                                 rootId = SelectListByText(result, CurrentHouseData.Wymc);
-                                sWeb2 = new HousePostWebPage();
-                                sWeb2.AddField(new TextField("11", "{\"rootID\":\"" + rootId + "\"}", TextFieldType.Text));
-                                PostHelper.PostForm("http://my.zp365.com/myesf/AreaList.asmx/getCity", CurUrl, sWeb2, _headers1, ref result);
+                                cityRequest = new HousePostWebPage();
+                                cityRequest.AddField(new TextField("11", "{\"rootID\":\"" + rootId + "\"}", TextFieldType.Text));
+                                PostHelper.PostForm("http://my.zp365.com/myesf/AreaList.asmx/getCity", CurUrl, cityRequest, jsonHeaders, ref result);
                                 if (!string.IsNullOrEmpty(result) && result.StartsWith("\""))
                                 {
                                     result = result.Substring(1, result.Length - 2);
@@ -680,10 +678,10 @@ namespace HouseClient
                     //周边设施：暂时没有对应的数据
                     else if (text.Contains("周边设施："))
                     {
-                        if (!string.IsNullOrEmpty(common))
+                        if (!string.IsNullOrEmpty(communityName))
                         {
                             eles = ele.GetElementsByTagName("textarea");
-                            curPage.SetFieldValue(eles[0], common);
+                            curPage.SetFieldValue(eles[0], communityName);
                         }
                     }
                     //房源标题
@@ -855,18 +853,17 @@ namespace HouseClient
                     Dictionary<string, string> formValue = new Dictionary<string, string>(this.curPage.Fields.Count);
                     foreach (var item in this.curPage.Fields)
                     {
-                        field = item;
-                        formValue[field.FieldName] = field.FieldValue;
+                        formValue[item.FieldName] = item.FieldValue;
                     }
                     formValue["upImgSale"] = "上传户型图";
-                    string body1 = this.UploadImage(this.CurrentHouseData.HouseTypeImages[0], formValue, null, url, this.CurUrl,
+                    string uploadBody = this.UploadImage(this.CurrentHouseData.HouseTypeImages[0], formValue, null, url, this.CurUrl,
                         "saleImg", "image/pjpeg");
-                    if (!string.IsNullOrEmpty(body1))
+                    if (!string.IsNullOrEmpty(uploadBody))
                     {
-                        HousePostWebPage webPage1 = HousePostWebPage.Create(body1);
+                        HousePostWebPage uploadPage = HousePostWebPage.Create(uploadBody);
                         // The file name the server returns goes back into curPage so the final
                         // submit refers to the uploaded plan.
-                        field = webPage1.GetFieldByName("dl_saleImg$ctl00$Filename");
+                        field = uploadPage.GetFieldByName("dl_saleImg$ctl00$Filename");
                         if (field != null)
                         {
                             curPage.SetValue("dl_saleImg$ctl00$Filename", field.FieldValue);
@@ -1120,10 +1117,9 @@ namespace HouseClient
             }
             foreach (string[] item in ids)
             {
-                parts = item;
-                if (CrawlHelper.ContainsString(parts[1], text))
+                if (CrawlHelper.ContainsString(item[1], text))
                 {
-                    return parts[0];
+                    return item[0];
                 }
             }
             return ids[0][0];
@@ -1135,12 +1131,12 @@ namespace HouseClient
         private void GetAreaInfo()
         {
             this.address = null;
-            this.common = null;
+            this.communityName = null;
             this.xqId = null;
             bool isEsf = !this.sellUrl.Contains("myesf");
             System.Text.Encoding encode;
             string result;
-            string[] kerList, valList;
+            string[] items, valList;
             TextField field;
             if (isEsf)
             {
@@ -1150,13 +1146,13 @@ namespace HouseClient
                 this.PostHelper.HtmEncoding = encode;
                 if (!string.IsNullOrEmpty(result))
                 {
-                    kerList = result.Split('\n');
-                    if (kerList.Length > 0 && !string.IsNullOrEmpty(kerList[0]))
+                    items = result.Split('\n');
+                    if (items.Length > 0 && !string.IsNullOrEmpty(items[0]))
                     {
-                        valList = kerList[0].Trim().Split(',');
+                        valList = items[0].Trim().Split(',');
                         if (valList.Length > 2)
                         {
-                            this.common = valList[0];
+                            this.communityName = valList[0];
                             this.address = valList[1];
                             this.xqId = valList[2];
 
@@ -1174,15 +1170,15 @@ namespace HouseClient
                 result = this.PostHelper.DownloadString("http://my.zp365.com/esf/GetCommunityaddress.aspx?webside=" + this.siteId + "&name=" + CurrentHouseData.AreaName);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    kerList = result.Split('|');
-                    if (kerList.Length == 1)
+                    items = result.Split('|');
+                    if (items.Length == 1)
                     {
-                        this.common = kerList[0];
+                        this.communityName = items[0];
                     }
                     else
                     {
-                        this.address = kerList[0];
-                        this.common = kerList[1];
+                        this.address = items[0];
+                        this.communityName = items[1];
                     }
                 }
             }
