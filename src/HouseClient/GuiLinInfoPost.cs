@@ -292,11 +292,6 @@ namespace HouseClient
             return body != null && body.Contains("操作成功");
         }
 
-        protected override void DeleteHouseData()
-        {
-            base.DeleteHouseData();
-        }
-
         protected override void PostHouseData()
         {
             // Waits 10 seconds before loading the form, and again before submitting it.
